@@ -121,8 +121,13 @@ namespace TalmeRo.ApplicationManager.Service
         {
             try
             {
-                PipeSecurity allowEveryoneRule = new PipeSecurity();
-                allowEveryoneRule.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+                // Mono refuses any pipe security outside Windows.
+                PipeSecurity allowEveryoneRule = null;
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                {
+                    allowEveryoneRule = new PipeSecurity();
+                    allowEveryoneRule.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+                }
 
                 using (var serverPipeStream = new NamedPipeServerStream(this.configuration.ServerPipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.WriteThrough, 4096, 4096, allowEveryoneRule))
                 {

@@ -2,6 +2,9 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Security;
 
+[assembly: AssemblyVersion(CommonAssemblyInfo.AssemblyVersion)]
+[assembly: InternalsVisibleTo("TalmeRo.ApplicationManager.Tests, PublicKey=" + CommonAssemblyInfo.PublicKey)]
+
 internal static class CommonAssemblyInfo
 {
     public const string PublicKey = "0024000004800000940000000602000000240000" +

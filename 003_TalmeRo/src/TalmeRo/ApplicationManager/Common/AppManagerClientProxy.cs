@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Diagnostics.Contracts;
-using TalmeRo.Common.SharedApplicationServices;
 using System.Runtime.Remoting;
 
 namespace TalmeRo.ApplicationManager.Common

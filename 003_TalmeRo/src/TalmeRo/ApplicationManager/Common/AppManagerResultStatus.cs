@@ -1,0 +1,7 @@
+namespace TalmeRo.ApplicationManager.Common {
+    public enum AppManagerResultStatus {
+        Success,
+        Error,
+        CircuitBroken
+    }
+}

@@ -162,8 +162,16 @@ namespace TalmeRo.ApplicationManager.Service
 
             messageHandler?.DisposeAsync().GetAwaiter().GetResult();
 
-            sender?.Dispose();
-            reader?.Dispose();
+            // Mono's FileStream throws when two threads close it at once, and the message handler may
+            // still be closing these streams after the host process ended.
+            try
+            {
+                sender?.Dispose();
+                reader?.Dispose();
+            }
+            catch (IOException)
+            {
+            }
         }
     }
 }

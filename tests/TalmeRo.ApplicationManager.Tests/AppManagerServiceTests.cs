@@ -72,6 +72,11 @@ namespace TalmeRo.ApplicationManager.Tests
                 Assert.Equal(AppManagerResultStatus.Success, result.Status);
                 Assert.Equal("2.0.0", File.ReadAllText(file));
 
+                // With a mutex request the host holds that mutex while the command runs.
+                result = client.Invoke(CommandAssembly, typeof(WriteFileCommand).FullName, new object[] { "under mutex", file }, new MutexRequest { Name = "TalmeRoTestMutex", Timeout = 1000 });
+                Assert.Equal(AppManagerResultStatus.Success, result.Status);
+                Assert.Equal("under mutex", File.ReadAllText(file));
+
                 var error = Assert.Throws<AppManagerInvocationException>(() => client.Invoke(CommandAssembly, typeof(FailingCommand).FullName, new object[0], null));
                 Assert.Contains(typeof(FailingCommand).FullName, error.Message);
             }

@@ -89,6 +89,9 @@ namespace TalmeRo.ApplicationManager.Service
                         lock (clientTaskLock) { clientTasks.Remove(clientTask); }
 
                     }, cancellationToken);
+
+                    // A task that failed before any client connected is not followed by the next one at once.
+                    if (clientTask.IsFaulted) { cancellationToken.WaitHandle.WaitOne(TimeSpan.FromSeconds(1)); }
                 }
             }
             catch (OperationCanceledException)
@@ -96,11 +99,13 @@ namespace TalmeRo.ApplicationManager.Service
             }
 
             // Wait for all client connection tasks to complete before stopping the service
+            Task[] pendingClientTasks;
+            lock (clientTaskLock) { pendingClientTasks = clientTasks.ToArray(); }
             using (var timeoutTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(2)))
             {
                 try
                 {
-                    Task.WaitAll(clientTasks.ToArray(), timeoutTokenSource.Token);
+                    Task.WaitAll(pendingClientTasks, timeoutTokenSource.Token);
                 }
                 catch (AggregateException aggEx)
                 {
@@ -111,6 +116,9 @@ namespace TalmeRo.ApplicationManager.Service
                             EventLog.WriteEntry("TalmeRo Application Manager", $"An error occurred while waiting for a client task to complete: {ex.Message}");
                         }
                     } throw;
+                }
+                catch (OperationCanceledException)
+                {
                 }
 
                 EventLog.WriteEntry("TalmeRo Application Manager", "TalmeRo Application Manager stopped.");
@@ -126,7 +134,8 @@ namespace TalmeRo.ApplicationManager.Service
                 if (Environment.OSVersion.Platform == PlatformID.Win32NT)
                 {
                     allowEveryoneRule = new PipeSecurity();
-                    allowEveryoneRule.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+                    allowEveryoneRule.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+                    allowEveryoneRule.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
                 }
 
                 using (var serverPipeStream = new NamedPipeServerStream(this.configuration.ServerPipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.WriteThrough, 4096, 4096, allowEveryoneRule))
@@ -159,7 +168,7 @@ namespace TalmeRo.ApplicationManager.Service
         private void SetRecoveryActionToRestart()
         {
             //restart the service in the event of a failure. This currently does not support Nano Server as it does not support the `Process` class. https://docs.microsoft.com/en-us/windows-server/get-started/whats-new-in-windows-server-2016
-            Process.Start("sc", $"failure \"{this.ServiceName}\" reset= 0 actions= restart/{180000}/restart/{180000}/restart/{180000}");
+            Process.Start("sc", $"failure \"{this.ServiceName}\" reset= 0 actions= restart/{180000}/restart/{180000}/restart/{180000}")?.Dispose();
         }
 
         protected override void OnStop()

@@ -98,12 +98,12 @@ namespace TalmeRo.ApplicationManager.Service
                 discretionaryAcl: new DiscretionaryAcl(isContainer: false, isDS: false, capacity: 1)
             );
 
-            // Users have FullControl/Read/Write/ExecuteAndRead etc to "Generic_All" (permission)
+            // Users may read and write the channel's pipe, but not create its instances or change its security
             // More info: https://learn.microsoft.com/en-us/windows-server/identity/ad-fs/technical-reference/understanding-security-identifiers
             securityDescriptor.DiscretionaryAcl.AddAccess(
                 AccessControlType.Allow,
                 new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
-                -1,
+                (int)System.IO.Pipes.PipeAccessRights.ReadWrite,
                 InheritanceFlags.None,
                 PropagationFlags.None
             );
@@ -149,7 +149,7 @@ namespace TalmeRo.ApplicationManager.Service
         private void SetRecoveryActionToRestart()
         {
             //restart the service in the event of a failure. This currently does not support Nano Server as it does not support the `Process` class. https://docs.microsoft.com/en-us/windows-server/get-started/whats-new-in-windows-server-2016
-            Process.Start("sc", $"failure \"{this.ServiceName}\" reset= 0 actions= restart/{180000}/restart/{180000}/restart/{180000}");
+            Process.Start("sc", $"failure \"{this.ServiceName}\" reset= 0 actions= restart/{180000}/restart/{180000}/restart/{180000}")?.Dispose();
         }
 
         protected override void OnStop()
@@ -216,7 +216,7 @@ namespace TalmeRo.ApplicationManager.Service
             /// <summary>Unwraps a redirect appmanager exception and rewrap in a new <see cref="AppManagerRemotingException"/></summary>
             private Exception UnwrappAndRewrapException(Exception ex)
             {
-                if (ex is AppManagerRemotingException remotingException)
+                if (ex is AppManagerRemotingException remotingException && remotingException.InnerException != null)
                 {
                     return this.UnwrappAndRewrapException(remotingException.InnerException);
                 }

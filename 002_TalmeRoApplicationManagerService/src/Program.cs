@@ -43,6 +43,7 @@ namespace TalmeRo.ApplicationManager.Service
                 Console.WriteLine( "  uninstall - Uninstall the App Manager service." );
                 Console.WriteLine( "  run       - Run the App Manager service." );
                 Console.WriteLine( "  runLegacy - Run the legacy App Manager service." );
+                return;
             }
 
             IAppManagerConfiguration appConfig = new AppManagerConfiguration( settings );
@@ -281,6 +282,7 @@ namespace TalmeRo.ApplicationManager.Service
             catch ( Exception ex )
             {
                 EventLog.WriteEntry( $"{AppManagerConfiguration.EventLogSourceName}", $"An error occurred when uninstalling the service. {ex}", EventLogEntryType.Error );
+                throw;
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
 using System.Threading;
 using TalmeRo.ApplicationManager.Common;
 using TalmeRo.ApplicationManager.Service;
@@ -17,17 +18,19 @@ namespace TalmeRo.ApplicationManager.Tests
 
         public void Dispose() => File.Delete(file);
 
-        /// <summary>Runs the service of the empty settings, the one that the factory's client calls, until disposed.</summary>
+        /// <summary>Runs the service of the given settings until disposed; by default the one that the factory's client calls.</summary>
         private sealed class RunningService : IDisposable
         {
             private readonly CancellationTokenSource stop = new CancellationTokenSource();
             private readonly Thread thread;
+            private readonly IAppManagerConfiguration configuration;
 
-            public RunningService()
+            public RunningService(IAppManagerConfiguration configuration = null)
             {
+                this.configuration = configuration ?? AppManagerConfiguration.Instance;
                 using (var started = new ManualResetEventSlim())
                 {
-                    thread = new Thread(() => new AppManagerService(AppManagerConfiguration.Instance).StartAndStop(stop.Token, started.Set));
+                    thread = new Thread(() => new AppManagerService(this.configuration).StartAndStop(stop.Token, started.Set));
                     thread.Start();
                     started.Wait();
                 }
@@ -38,12 +41,28 @@ namespace TalmeRo.ApplicationManager.Tests
                 stop.Cancel();
 
                 // Mono's pipe server does not cancel a wait for a connection: one last client ends it.
-                using (var pipe = new NamedPipeClientStream(AppManagerConfiguration.Instance.ServerPipeName))
+                using (var pipe = new NamedPipeClientStream(configuration.ServerPipeName))
                 {
                     pipe.Connect(5000);
                 }
 
                 thread.Join();
+            }
+        }
+
+        /// <summary>Points Mono's event log at a folder of its own until disposed.</summary>
+        private sealed class LocalEventLog : IDisposable
+        {
+            private readonly string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+
+            public LocalEventLog() => Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + folder);
+
+            public int Count(string text) => Directory.Exists(folder) ? Directory.GetFiles(folder, "*.log", SearchOption.AllDirectories).Count(entry => File.ReadAllText(entry).Contains(text)) : 0;
+
+            public void Dispose()
+            {
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
+                if (Directory.Exists(folder)) { Directory.Delete(folder, true); }
             }
         }
 
@@ -79,6 +98,41 @@ namespace TalmeRo.ApplicationManager.Tests
 
                 var error = Assert.Throws<AppManagerInvocationException>(() => client.Invoke(CommandAssembly, typeof(FailingCommand).FullName, new object[0], null));
                 Assert.Contains(typeof(FailingCommand).FullName, error.Message);
+            }
+        }
+
+        [Fact]
+        public void StopIsLoggedWhenAClientStaysConnectedPastTheWait()
+        {
+            var configuration = new AppManagerConfiguration("Lingering");
+            using (var log = new LocalEventLog())
+            {
+                using (var client = new NamedPipeClientStream(configuration.ServerPipeName))
+                {
+                    using (new RunningService(configuration))
+                    {
+                        client.Connect(5000);
+                    }
+
+                    // The stopped service waits two seconds for its clients: this one outlasts the wait.
+                    Thread.Sleep(1000);
+                }
+
+                Assert.True(SpinWait.SpinUntil(() => log.Count("Application Manager stopped.") == 1, 10000));
+            }
+        }
+
+        [Fact]
+        public void AFailingPipeIsNotCreatedAgainAtOnce()
+        {
+            var configuration = new AppManagerConfiguration("Taken");
+            using (var log = new LocalEventLog())
+            using (new NamedPipeServerStream(configuration.ServerPipeName, PipeDirection.InOut, 1))
+            using (var stop = new CancellationTokenSource(TimeSpan.FromSeconds(2)))
+            {
+                new AppManagerService(configuration).StartAndStop(stop.Token);
+
+                Assert.InRange(log.Count("An error occurred in a client handling task"), 1, 3);
             }
         }
 

@@ -39,6 +39,8 @@ namespace Enterprise.RemoteDesktopServices.SessionKiller
 
             IEnumerable<Process> processes;
 
+            var sessionId = Process.GetCurrentProcess().SessionId;
+
             if (confirmClose)
             {
                 Application.EnableVisualStyles();
@@ -46,7 +48,7 @@ namespace Enterprise.RemoteDesktopServices.SessionKiller
                 Application.SetCompatibleTextRenderingDefault(false);
 
                 // The Where query is deferred, so Count() and the dialog text each run it again.
-                processes = Process.GetProcessesByName(processName).Where(p => p.SessionId == Process.GetCurrentProcess().SessionId && !p.HasExited && !string.IsNullOrEmpty(p.MainWindowTitle));
+                processes = Process.GetProcessesByName(processName).Where(p => p.SessionId == sessionId && !p.HasExited && !string.IsNullOrEmpty(p.MainWindowTitle));
 
                 // The dialog is owned by the current foreground window so it opens in front. It is
                 // only shown when at least one titled window exists.
@@ -58,7 +60,7 @@ namespace Enterprise.RemoteDesktopServices.SessionKiller
 
             // The process list is fetched again without the title filter, so processes of this
             // name in this session that have no window are also ended.
-            processes = Process.GetProcessesByName(processName).Where(p => p.SessionId == Process.GetCurrentProcess().SessionId);
+            processes = Process.GetProcessesByName(processName).Where(p => p.SessionId == sessionId);
 
             foreach (var process in processes)
             {

@@ -78,12 +78,11 @@ namespace TalmeRo.ApplicationManager.Service.ChannelSink
             }
             catch ( Exception ex )
             {
-                ServerProcessing serverProcessing = ServerProcessing.Complete;
                 responseMsg = new ReturnMessage( ex, null );
-                responseStream = (MemoryStream)SerializeBinaryMessage( responseMsg );
+                responseStream = SerializeBinaryMessage( responseMsg );
                 responseStream.Position = 0;
                 responseHeaders = new TransportHeaders();
-                return serverProcessing;
+                return ServerProcessing.Complete;
             }
         }
 
@@ -123,8 +122,7 @@ namespace TalmeRo.ApplicationManager.Service.ChannelSink
             }
 
 
-            IServerChannelSink thisSink = new AppManagerTypeFilterChannelSink( new BinaryServerFormatterSink( BinaryServerFormatterSink.Protocol.Other, nextSink, channel ), channel );
-            return thisSink;
+            return new AppManagerTypeFilterChannelSink( new BinaryServerFormatterSink( BinaryServerFormatterSink.Protocol.Other, nextSink, channel ), channel );
         }
     }
 
@@ -142,7 +140,7 @@ namespace TalmeRo.ApplicationManager.Service.ChannelSink
             }
         }
 
-        private static List<AssemblyTypeTuple> lst = new List<AssemblyTypeTuple>()
+        private static List<AssemblyTypeTuple> allowedTypes = new List<AssemblyTypeTuple>()
         {
             new AssemblyTypeTuple( "System.Runtime.Remoting.TypeInfo", $@"{typeof(string).Assembly.GetName().Name}, Version={typeof(string).Assembly.GetName().Version}, Culture=neutral, PublicKeyToken=b77a5c561934e089"),
             new AssemblyTypeTuple( "System.Runtime.Remoting.ChannelInfo", $@"{typeof(string).Assembly.GetName().Name}, Version={typeof(string).Assembly.GetName().Version}, Culture=neutral, PublicKeyToken=b77a5c561934e089"),
@@ -159,7 +157,7 @@ namespace TalmeRo.ApplicationManager.Service.ChannelSink
         public override Type BindToType( string assemblyName, string typeName )
         {
             // Allow only the known types used in application manager client calls.
-            if ( lst.Any( entry => entry.AssemblyName == assemblyName && entry.TypeName == typeName ) )
+            if ( allowedTypes.Any( entry => entry.AssemblyName == assemblyName && entry.TypeName == typeName ) )
                 return null;
 
             throw new SecurityException( $"Type not allowed to deserialize. {typeName}" );

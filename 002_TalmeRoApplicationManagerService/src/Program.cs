@@ -26,7 +26,7 @@ namespace TalmeRo.ApplicationManager.Service
 
         public static void Main( string[] args )
         {
-            EventLog.WriteEntry( $"{AppManagerConfiguration.EventLogSourceName}", $"Executing App Manager Program. args='{string.Join( " ", args )}'", EventLogEntryType.Information );
+            EventLog.WriteEntry( AppManagerConfiguration.EventLogSourceName, $"Executing App Manager Program. args='{string.Join( " ", args )}'", EventLogEntryType.Information );
             CommandArgument command = CommandArgument.Run;
             string settings = string.Empty;
             try
@@ -51,7 +51,7 @@ namespace TalmeRo.ApplicationManager.Service
             switch ( command )
             {
                 case CommandArgument.Install:
-                    EventLog.WriteEntry( $"{AppManagerConfiguration.EventLogSourceName}", "Installing App Manager services.", EventLogEntryType.Information );
+                    EventLog.WriteEntry( AppManagerConfiguration.EventLogSourceName, "Installing App Manager services.", EventLogEntryType.Information );
                     try
                     {
                         ManagedInstallerClass.InstallHelper( new[]
@@ -70,7 +70,7 @@ namespace TalmeRo.ApplicationManager.Service
                     break;
 
                 case CommandArgument.Uninstall:
-                    EventLog.WriteEntry( $"{AppManagerConfiguration.EventLogSourceName}", "Uninstalling App Manager services.", EventLogEntryType.Information );
+                    EventLog.WriteEntry( AppManagerConfiguration.EventLogSourceName, "Uninstalling App Manager services.", EventLogEntryType.Information );
                     try
                     {
                         ManagedInstallerClass.InstallHelper( new[]
@@ -89,7 +89,7 @@ namespace TalmeRo.ApplicationManager.Service
                     break;
 
                 case CommandArgument.Run:
-                    EventLog.WriteEntry( $"{AppManagerConfiguration.EventLogSourceName}", "Running App Manager service.", EventLogEntryType.Information );
+                    EventLog.WriteEntry( AppManagerConfiguration.EventLogSourceName, "Running App Manager service.", EventLogEntryType.Information );
 
                     // only allow a single running instance of the service per configuration.
                     using ( Mutex mutex = ObtainSingleInstanceMutex( $"Global\\{appConfig.ServiceGuid}", out bool mutexObtained ) )
@@ -97,13 +97,13 @@ namespace TalmeRo.ApplicationManager.Service
                         if ( mutexObtained )
                             ServiceBase.Run( new ServiceBase[] { new AppManagerService( appConfig ) } );
                         else
-                            EventLog.WriteEntry( $"{AppManagerConfiguration.EventLogSourceName}", "Another instance of this service is already running.", EventLogEntryType.Error );
+                            EventLog.WriteEntry( AppManagerConfiguration.EventLogSourceName, "Another instance of this service is already running.", EventLogEntryType.Error );
                     }
 
                     break;
 
                 case CommandArgument.RunLegacy:
-                    EventLog.WriteEntry( $"{AppManagerConfiguration.EventLogSourceName}", "Running App Manager service legacy support.", EventLogEntryType.Information );
+                    EventLog.WriteEntry( AppManagerConfiguration.EventLogSourceName, "Running App Manager service legacy support.", EventLogEntryType.Information );
 
                     // only allow a single running instance of the legacy service per configuration.
                     using ( Mutex mutex = ObtainSingleInstanceMutex( $"Global\\{appConfig.LegacyServiceGuid}", out bool mutexObtained ) )
@@ -117,7 +117,7 @@ namespace TalmeRo.ApplicationManager.Service
                     break;
 
                 case CommandArgument.ConfigureServices:
-                    EventLog.WriteEntry( $"{AppManagerConfiguration.EventLogSourceName}", "Configuring App Manager Services", EventLogEntryType.Information );
+                    EventLog.WriteEntry( AppManagerConfiguration.EventLogSourceName, "Configuring App Manager Services", EventLogEntryType.Information );
                     ProjectInstaller.ConfigureServices( Assembly.GetExecutingAssembly().Location, settings );
                     break;
 
@@ -139,14 +139,14 @@ namespace TalmeRo.ApplicationManager.Service
                 catch ( AbandonedMutexException )
                 {
                     mutexObtained = true;
-                    EventLog.WriteEntry( $"{AppManagerConfiguration.EventLogSourceName}", "Recovered an abandoned mutex from a previous app manager instance.", EventLogEntryType.Warning );
+                    EventLog.WriteEntry( AppManagerConfiguration.EventLogSourceName, "Recovered an abandoned mutex from a previous app manager instance.", EventLogEntryType.Warning );
                 }
             }
 
             if ( mutexObtained ) return mutex;
 
             mutex.Dispose();
-            EventLog.WriteEntry( $"{AppManagerConfiguration.EventLogSourceName}", "Another instance of the service with the same settings is already running.", EventLogEntryType.Error );
+            EventLog.WriteEntry( AppManagerConfiguration.EventLogSourceName, "Another instance of the service with the same settings is already running.", EventLogEntryType.Error );
             return null;
         }
     }
@@ -207,7 +207,7 @@ namespace TalmeRo.ApplicationManager.Service
             }
             catch ( Exception ex )
             {
-                EventLog.WriteEntry( $"{AppManagerConfiguration.EventLogSourceName}", $"An error occurred when installing the service. {ex}", EventLogEntryType.Error );
+                EventLog.WriteEntry( AppManagerConfiguration.EventLogSourceName, $"An error occurred when installing the service. {ex}", EventLogEntryType.Error );
                 throw;
             }
         }
@@ -281,7 +281,7 @@ namespace TalmeRo.ApplicationManager.Service
 
             catch ( Exception ex )
             {
-                EventLog.WriteEntry( $"{AppManagerConfiguration.EventLogSourceName}", $"An error occurred when uninstalling the service. {ex}", EventLogEntryType.Error );
+                EventLog.WriteEntry( AppManagerConfiguration.EventLogSourceName, $"An error occurred when uninstalling the service. {ex}", EventLogEntryType.Error );
                 throw;
             }
         }
@@ -292,8 +292,6 @@ namespace TalmeRo.ApplicationManager.Service
             base.OnAfterInstall( savedState );
 
             // Perform any additional tasks after installation, if necessary
-            _ = Context.Parameters[ "assemblypath" ];
-            _ = Context.Parameters[ "settings" ];
         }
 
         public static void ConfigureServices( string assemblyPath, string settings )
@@ -375,7 +373,7 @@ namespace TalmeRo.ApplicationManager.Service
             catch ( InvalidOperationException ex ) when ( ex.InnerException is Win32Exception win32 && ( win32.NativeErrorCode == 1062 || win32.NativeErrorCode == 1060 ) ) { }
             catch ( Exception ex )
             {
-                EventLog.WriteEntry( $"{AppManagerConfiguration.EventLogSourceName}", $"An attempt to stop the service gracefully failed. Uninstall will continue. {ex}", EventLogEntryType.Error );
+                EventLog.WriteEntry( AppManagerConfiguration.EventLogSourceName, $"An attempt to stop the service gracefully failed. Uninstall will continue. {ex}", EventLogEntryType.Error );
             }
         }
 

@@ -65,7 +65,7 @@ namespace TalmeRo.ApplicationManager.Service
 
             try
             {
-                EventLog.WriteEntry("TalmeRo Application Manager", "TalmeRo Application Manager started.");
+                EventLog.WriteEntry(AppManagerConfiguration.EventLogSourceName, "TalmeRo Application Manager started.");
 
                 while (!cancellationToken.IsCancellationRequested)
                 {
@@ -81,7 +81,7 @@ namespace TalmeRo.ApplicationManager.Service
                             {
                                 if (!(ex is TaskCanceledException))
                                 {
-                                    EventLog.WriteEntry("TalmeRo Application Manager", $"An error occurred in a client handling task: {ex.Message}");
+                                    EventLog.WriteEntry(AppManagerConfiguration.EventLogSourceName, $"An error occurred in a client handling task: {ex.Message}");
                                 }
                             }
                         }
@@ -113,7 +113,7 @@ namespace TalmeRo.ApplicationManager.Service
                     {
                         if (!(ex is TaskCanceledException))
                         {
-                            EventLog.WriteEntry("TalmeRo Application Manager", $"An error occurred while waiting for a client task to complete: {ex.Message}");
+                            EventLog.WriteEntry(AppManagerConfiguration.EventLogSourceName, $"An error occurred while waiting for a client task to complete: {ex.Message}");
                         }
                     } throw;
                 }
@@ -121,7 +121,7 @@ namespace TalmeRo.ApplicationManager.Service
                 {
                 }
 
-                EventLog.WriteEntry("TalmeRo Application Manager", "TalmeRo Application Manager stopped.");
+                EventLog.WriteEntry(AppManagerConfiguration.EventLogSourceName, "TalmeRo Application Manager stopped.");
             }
         }
 
@@ -130,15 +130,15 @@ namespace TalmeRo.ApplicationManager.Service
             try
             {
                 // Mono refuses any pipe security outside Windows.
-                PipeSecurity allowEveryoneRule = null;
+                PipeSecurity pipeSecurity = null;
                 if (Environment.OSVersion.Platform == PlatformID.Win32NT)
                 {
-                    allowEveryoneRule = new PipeSecurity();
-                    allowEveryoneRule.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
-                    allowEveryoneRule.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
+                    pipeSecurity = new PipeSecurity();
+                    pipeSecurity.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+                    pipeSecurity.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
                 }
 
-                using (var serverPipeStream = new NamedPipeServerStream(this.configuration.ServerPipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.WriteThrough, 4096, 4096, allowEveryoneRule))
+                using (var serverPipeStream = new NamedPipeServerStream(this.configuration.ServerPipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.WriteThrough, 4096, 4096, pipeSecurity))
                 {
                     serverPipeStream.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false).GetAwaiter().GetResult();
 
@@ -168,7 +168,7 @@ namespace TalmeRo.ApplicationManager.Service
         private void SetRecoveryActionToRestart()
         {
             //restart the service in the event of a failure. This currently does not support Nano Server as it does not support the `Process` class. https://docs.microsoft.com/en-us/windows-server/get-started/whats-new-in-windows-server-2016
-            Process.Start("sc", $"failure \"{this.ServiceName}\" reset= 0 actions= restart/{180000}/restart/{180000}/restart/{180000}")?.Dispose();
+            Process.Start("sc", $"failure \"{this.ServiceName}\" reset= 0 actions= restart/180000/restart/180000/restart/180000")?.Dispose();
         }
 
         protected override void OnStop()
@@ -192,7 +192,7 @@ namespace TalmeRo.ApplicationManager.Service
                     {
                         if (!(ex is ObjectDisposedException))
                         {
-                            EventLog.WriteEntry("TalmeRo Application Manager", $"Error when stopping AppManagerServer {ex}");
+                            EventLog.WriteEntry(AppManagerConfiguration.EventLogSourceName, $"Error when stopping AppManagerServer {ex}");
                         }
                     }
                 }
@@ -205,7 +205,7 @@ namespace TalmeRo.ApplicationManager.Service
 
                         if (!clientListenerTask.Wait(timeout))
                         {
-                            EventLog.WriteEntry("TalmeRo Application Manager", "The service did not stop gracefully within the timeout period. Shutting down.");
+                            EventLog.WriteEntry(AppManagerConfiguration.EventLogSourceName, "The service did not stop gracefully within the timeout period. Shutting down.");
                         }
                     }
                 }
@@ -214,7 +214,7 @@ namespace TalmeRo.ApplicationManager.Service
                 }
                 catch (Exception ex)
                 {
-                    EventLog.WriteEntry("TalmeRo Application Manager", $"Error when waiting for AppManagerServer to stop. {ex}");
+                    EventLog.WriteEntry(AppManagerConfiguration.EventLogSourceName, $"Error when waiting for AppManagerServer to stop. {ex}");
                 }
 
                 cancellationTokenSource?.Dispose();

@@ -149,7 +149,7 @@ namespace TalmeRo.ApplicationManager.Service
         private void SetRecoveryActionToRestart()
         {
             //restart the service in the event of a failure. This currently does not support Nano Server as it does not support the `Process` class. https://docs.microsoft.com/en-us/windows-server/get-started/whats-new-in-windows-server-2016
-            Process.Start("sc", $"failure \"{this.ServiceName}\" reset= 0 actions= restart/{180000}/restart/{180000}/restart/{180000}")?.Dispose();
+            Process.Start("sc", $"failure \"{this.ServiceName}\" reset= 0 actions= restart/180000/restart/180000/restart/180000")?.Dispose();
         }
 
         protected override void OnStop()

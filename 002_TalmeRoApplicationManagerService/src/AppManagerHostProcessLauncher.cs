@@ -32,13 +32,13 @@ namespace TalmeRo.ApplicationManager.Service
             string frameworkVersion = DetectFramework(assemblyPath);
             if (frameworkVersion.ToUpperInvariant().Contains(".NETFRAMEWORK"))
             {
-                var processHost = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                runtimePath = Path.Combine(processHost, "ProcessHost", "net48");
+                var serviceDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                runtimePath = Path.Combine(serviceDirectory, "ProcessHost", "net48");
             }
             else if (frameworkVersion.ToUpperInvariant().Contains(".NETCOREAPP"))
             {
-                var processHost = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                runtimePath = Path.Combine(processHost, "ProcessHost", "net8.0-windows");
+                var serviceDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                runtimePath = Path.Combine(serviceDirectory, "ProcessHost", "net8.0-windows");
             }
             else
             {
@@ -76,10 +76,8 @@ namespace TalmeRo.ApplicationManager.Service
                 MetadataReader reader = peReader.GetMetadataReader();
 
                 string frameworkValue = null;
-                var enumerator = reader.GetCustomAttributes(EntityHandle.AssemblyDefinition).GetEnumerator();
-                while (enumerator.MoveNext())
+                foreach (var currentHandle in reader.GetCustomAttributes(EntityHandle.AssemblyDefinition))
                 {
-                    var currentHandle = (CustomAttributeHandle)enumerator.Current;
                     CustomAttribute attribute = reader.GetCustomAttribute(currentHandle);
 
                     EntityHandle ctor = attribute.Constructor;

@@ -34,8 +34,7 @@ namespace TalmeRo.ApplicationManager.Common
             // domain boundary.
             __ContractsRuntime.Requires<ArgumentException>(!string.IsNullOrEmpty(typeName), null, "!string.IsNullOrEmpty(typeName)");
 
-            var result = manager.Invoke(assemblyPath, typeName, state, request);
-            return result;
+            return manager.Invoke(assemblyPath, typeName, state, request);
         }
 
         public AppManagerResult Upgrade(string assemblyPath, string typeName, object state, int timeout)
@@ -45,8 +44,7 @@ namespace TalmeRo.ApplicationManager.Common
             __ContractsRuntime.Requires<ArgumentException>(!string.IsNullOrEmpty(assemblyPath), null, "!string.IsNullOrEmpty(assemblyPath)");
             __ContractsRuntime.Requires<ArgumentException>(!string.IsNullOrEmpty(typeName), null, "!string.IsNullOrEmpty(typeName)");
 
-            AppManagerResult result = manager.Upgrade(assemblyPath, typeName, state, timeout);
-            return result;
+            return manager.Upgrade(assemblyPath, typeName, state, timeout);
         }
 
         public void Dispose()

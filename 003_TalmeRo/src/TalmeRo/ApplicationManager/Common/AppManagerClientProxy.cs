@@ -77,8 +77,7 @@ namespace TalmeRo.ApplicationManager.Common
 
             // Unlike Invoke, remoting failures are not caught here and reach the caller as
             // exceptions.
-            AppManagerResult result = manager.Upgrade(assemblyPath, typeName, state, timeout);
-            return result;
+            return manager.Upgrade(assemblyPath, typeName, state, timeout);
         }
 
         public void Dispose()

@@ -30,8 +30,7 @@ namespace TalmeRo.ApplicationManager.Common {
 
                 // The service locates the type by assembly path and full name. GetState must
                 // return only values the service side can rebuild.
-                var result = client.Invoke(type.Assembly.Location, type.FullName, GetState(), null);
-                return result;
+                return client.Invoke(type.Assembly.Location, type.FullName, GetState(), null);
             }
         }
 

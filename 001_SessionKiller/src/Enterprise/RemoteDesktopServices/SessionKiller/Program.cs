@@ -52,7 +52,7 @@ namespace Enterprise.RemoteDesktopServices.SessionKiller
 
                 // The dialog is owned by the current foreground window so it opens in front. It is
                 // only shown when at least one titled window exists.
-                if (processes.Count() > 0 && MessageBox.Show(new Window(GetForegroundWindow()), $"The following {appName} applications will be automatically closed:{"\r\n"}{string.Join("\r\n", processes.Select(p => "    " + p.MainWindowTitle))}", "TalmeRo One " + appName + " Services", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) == DialogResult.Cancel)
+                if (processes.Count() > 0 && MessageBox.Show(new Window(GetForegroundWindow()), $"The following {appName} applications will be automatically closed:\r\n{string.Join("\r\n", processes.Select(p => "    " + p.MainWindowTitle))}", "TalmeRo One " + appName + " Services", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) == DialogResult.Cancel)
                 {
                     return -1;
                 }

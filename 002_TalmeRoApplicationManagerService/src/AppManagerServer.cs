@@ -33,7 +33,7 @@ namespace TalmeRo.ApplicationManager.Service
 
         /// <summary>Invokes an instance of the specified type.</summary>
         /// <param name="assemblyPath">Path to the assembly that must contain the specified type.</param>
-        /// <param name="typeName">Name of a class that must have a default public constructor and must implement <see cref="IAppManagerCommand"/>.</param>
+        /// <param name="typeName">Name of a class that must have a default public constructor and must implement <see cref="IAppManagerInvocable"/>.</param>
         /// <param name="state">The state to pass to the command that is identified by <paramref name="assemblyPath"/> and <paramref name="typeName"/>.</param>
         /// <returns>An instance of <see cref="AppManagerResult"/> containing the output (if any), status, and error message (if any) for the invocation.</returns>
         public AppManagerResult Invoke(string assemblyPath, string typeName, object state, MutexRequest request)
@@ -88,7 +88,7 @@ namespace TalmeRo.ApplicationManager.Service
 
         /// <summary>Upgrades an assembly.</summary>
         /// <param name="assemblyPath">Path to the assembly that must contain the specified type.</param>
-        /// <param name="typeName">Name of a class that must have a default public constructor and must implement <see cref="IAppManagerCommand"/>.</param>
+        /// <param name="typeName">Name of a class that must have a default public constructor and must implement <see cref="IAppManagerInvocable"/>.</param>
         /// <param name="state">The service version number to pass to the service identified by <paramref name="assemblyPath"/> and <paramref name="typeName"/>.</param>
         /// <returns>An instance of <see cref="AppManagerResult"/> containing the output (if any), status, and error message (if any) for the invocation.</returns>
         public AppManagerResult Upgrade(string assemblyPath, string typeName, object state, int timeout)
